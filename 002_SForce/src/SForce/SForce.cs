@@ -265,6 +265,73 @@ namespace SForce
         }
 
         /// <summary>
+        /// Add lines are tab-separated as verb, type, the front end's id, then name=value columns.
+        /// sIds gets one line per Add line, in order: the front end's id and the new id (empty when
+        /// that record failed), each followed by a tab. Only a thrown exception returns false.
+        /// </summary>
+        public bool CreateRecords(string[] saCreateRecords, out string sIds)
+        {
+            sIds = "";
+            int iCreateCount = saCreateRecords.Length;
+            int iOffset = 0;
+
+            for (int i = 0; i < iCreateCount; i++)
+            {
+                // Slices of at most 200, as in UpdateRecords.
+                if (i == 0)
+                {
+                    if (iCreateCount > 200)
+                    {
+                        m_soaCreateRecords = new sObject[200];
+                    }
+                    else
+                    {
+                        m_soaCreateRecords = new sObject[iCreateCount];
+                    }
+                }
+
+                string sCreateRecord = saCreateRecords[iOffset + i];
+                string[] saRecord = sCreateRecord.Split("\t".ToCharArray());
+
+                m_soaCreateRecords[i] = CreateStringToObject(saRecord);
+
+                if (i == 199 || i == iCreateCount - 1) // Max of 200 per call
+                {
+                    try
+                    {
+                        SaveResult[] iResults = m_binding.create(m_soaCreateRecords);
+
+                        for (int x = 0; x < iResults.Length; x++)
+                        {
+                            sIds += saCreateRecords[iOffset + x].Split("\t".ToCharArray())[2] + "\t" +
+                                    iResults[x].id + "\t\r\n";
+
+                            if (!iResults[x].success)
+                            {
+                                LogWrite("Item " + x.ToString() + " had an error creating.");
+                                LogWrite("The error reported was: " + iResults[x].errors[0].message);
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogWrite("Exception: DLL CreateRecords()");
+                        ErrorLogWrite(ex.Message, ex);
+                        MessageBox.Show(ex.Message, "SalesForce UpdateData failed", MessageBoxButtons.OK,
+                            MessageBoxIcon.Exclamation);
+                        return false;
+                    }
+
+                    iOffset += i + 1;
+                    iCreateCount -= i + 1;
+                    i = -1;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
         /// Each line is tab-separated as verb, type, id, then name=value columns. Failures on
         /// individual records are only logged, and only a thrown exception returns false.
         /// </summary>
