@@ -66,7 +66,7 @@ public class SforceServer
         {
             context.Response.StatusCode = 500;
             sBody = "<soapenv:Fault><faultcode>soapenv:Client</faultcode><faultstring>" +
-                    SecurityElement.Escape(ex.Message) + "</faultstring></soapenv:Fault>";
+                    SecurityElement.Escape(ex.Message) + "</faultstring><detail/></soapenv:Fault>";
         }
 
         byte[] baResponse = Encoding.UTF8.GetBytes("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\">" +
