@@ -104,6 +104,13 @@ public unsafe class CalendarTests
         Assert.True(Connect("g5"));
         int iCalls;
         Assert.Empty(ReadEvents(10000, out iCalls));
+
+        // An id that is gone fails with the server's status.
+        int iError;
+        fixed (char* buf = sIds)
+            Assert.False(Module1.PublishDeletes(buf));
+        Module1.GetLastGoogleError(&iError);
+        Assert.Equal(404, iError);
     }
 
     [Fact]

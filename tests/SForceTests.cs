@@ -98,6 +98,12 @@ public class SForceTests
         Assert.Equal(sId1, saRecords[0][0]);
         Assert.Equal("A\u0005B", saRecords[0][2]);
         Assert.Equal("11", saRecords[0][4]);
+
+        // A record that fails is logged, and the rest goes on.
+        string sLog = Path.GetTempFileName();
+        sforce.SetLogPaths(sLog, "");
+        Assert.True(sforce.UpdateData("Update\tAccount\t" + sId2 + "\tName=X\r\n", 0, 1, 0, out sIds));
+        Assert.Contains("had an error updating", File.ReadAllText(sLog));
     }
 
     [Fact]
