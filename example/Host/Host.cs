@@ -37,7 +37,7 @@ internal static unsafe class Host
         } while (bMore);
 
         char* buf = stackalloc char[65536];
-        if (args.Length > 7)
+        if (args.Length > 7 && args[7] != "")
         {
             foreach (string sEvent in File.ReadAllLines(args[7]))
                 fixed (char* e = sEvent)
