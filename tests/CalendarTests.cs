@@ -80,7 +80,7 @@ public unsafe class CalendarTests
         string sId = Publish(Event("", "one", "", "One"))[0].Split('\t')[1];
 
         // 0x05 stands for '=' and 0x07 for '&'.
-        string[] saIds = Publish(Event(sId, "one", "", "One\u0005\u0007changed"), Event("", "two", "", "Two"));
+        string[] saIds = Publish(Event(sId, "one", "", "One\u0005\u0007changed"), Event("", "two", "", "Tw\u00f6"));
         Assert.Single(saIds);
         Assert.Matches("^two\t" + Feed("g3") + "/\\d+$", saIds[0]);
 
@@ -89,7 +89,7 @@ public unsafe class CalendarTests
         string sEvents = string.Join("\n", ReadEvents(10000, out iCalls));
         Assert.Contains("<id>" + sId + "</id>", sEvents);
         Assert.Contains("<title>One=&amp;changed</title>", sEvents);
-        Assert.Contains("<title>Two</title>", sEvents);
+        Assert.Contains("<title>Tw\u00f6</title>", sEvents);
         Assert.Contains("startTime=\"2026-12-14T10:00:00\"", sEvents);
     }
 

@@ -53,12 +53,13 @@ internal class GarnoRia {
 		MemoryStream ms = new MemoryStream();
 		pFeed.SaveToXml(ms);
 
-		// Each byte of the XML becomes one 16-bit character, so this suits single-byte text only;
-		// for example, 10 bytes need 11 chars, or 22 bytes, including the terminator.
-		int cbAlloc = (int) ms.Length;
+		// The UTF-8 bytes of the XML are decoded into 16-bit characters; for example, 10 characters
+		// need 11 chars, or 22 bytes, including the terminator.
+		char[] chars = System.Text.Encoding.UTF8.GetChars(ms.GetBuffer(), 0, (int) ms.Length);
+		int cbAlloc = chars.Length;
 		int length;
 		checked {
-			length = checked((int) ms.Length + 1);
+			length = checked(chars.Length + 1);
 		}
 		uint dwFlags;
 		if ((long) length <= (long) 0x7fffffffu) {
@@ -70,15 +71,14 @@ internal class GarnoRia {
 		int i = 0;
 		if (0 < cbAlloc) {
 			do {
-				*(ptr + i) = ms.GetBuffer()[i];
+				*(ptr + i) = (short) chars[i];
 				i = checked(i + 1);
 			}
 			while (i < cbAlloc);
 		}
 		*(ptr + cbAlloc) = 0;
-		// Skips the first three characters; for a 3-byte UTF-8 byte order mark this yields the
-		// text starting at the fourth byte.
-		string result = new string((char*)(ptr + 3));
+		// Skips the first character, the byte order mark that the UTF-8 writer puts first.
+		string result = new string((char*)(ptr + 1));
 		Module1.delete(ptr);
 		return result;
     }

@@ -160,11 +160,12 @@ public class SforceServer
     }
 
     // Gives the first batch of lRows, of the batch size that the QueryOptions header asks for
-    // (500 without one), and keeps the rest under a new query locator.
+    // (500 without one), and keeps the rest under a new query locator. Like Salesforce with large
+    // records, it may give fewer rows than asked: here at most 200.
     private string Batch(XmlElement xmlCall, List<string> lRows)
     {
         List<string> saBatchSize = Values(xmlCall.OwnerDocument, "batchSize");
-        int iBatchSize = Math.Min(lRows.Count, saBatchSize.Count > 0 ? int.Parse(saBatchSize[0]) : 500);
+        int iBatchSize = Math.Min(Math.Min(lRows.Count, 200), saBatchSize.Count > 0 ? int.Parse(saBatchSize[0]) : 500);
         string sLocator = "";
 
         if (iBatchSize < lRows.Count)

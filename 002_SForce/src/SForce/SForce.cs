@@ -104,8 +104,8 @@ namespace SForce
         public bool OpenConduit(char cType)
         {
             m_binding.QueryOptionsValue = new QueryOptions();
-            // 250 rows per query batch. GetRecordsAsString relies on this same value to page
-            // through the results.
+            // Up to 250 rows per query batch; the server may give fewer, so GetRecordsAsString
+            // pages by the rows each batch holds.
             m_binding.QueryOptionsValue.batchSize = 250;
             m_binding.QueryOptionsValue.batchSizeSpecified = true;
 
@@ -187,9 +187,9 @@ namespace SForce
             sRecords = "";
 
             // Only the records in the current batch are read. The loop stops at the smaller of the
-            // remaining count and the batch size, so 600 records give rows 0-249, 0-249, then
-            // 0-99.
-            for (int i = 0; i < m_iRecordCount && i < m_binding.QueryOptionsValue.batchSize; i++)
+            // remaining count and the rows in this batch, so 600 records in full batches give rows
+            // 0-249, 0-249, then 0-99.
+            for (int i = 0; i < m_iRecordCount && i < m_qRecordCollection.records.Length; i++)
             {
                 // Each record becomes one line of tab-terminated fields in the order the server
                 // returns them.
@@ -203,12 +203,12 @@ namespace SForce
             }
 
             // While the server reports more rows, the next batch is fetched here and true tells
-            // the caller to call again. The remaining count drops by one batch size, for example
-            // 600, 350, 100.
+            // the caller to call again. The remaining count drops by the rows just read, for
+            // example 600, 350, 100.
             if (!m_qRecordCollection.done)
             {
+                m_iRecordCount -= m_qRecordCollection.records.Length;
                 m_qRecordCollection = m_binding.queryMore(m_qRecordCollection.queryLocator);
-                m_iRecordCount -= m_binding.QueryOptionsValue.batchSize;
                 return true;
             }
 
