@@ -59,7 +59,7 @@ public unsafe class CalendarTests
     }
 
     [Fact]
-    public void G1G2_ReadsBothCalendarsThroughSmallBuffers()
+    public void ReadsBothCalendarsThroughSmallBuffers()
     {
         Assert.True(Connect("g1", "Work", Feed("g1work")));
         Assert.Equal(6, Publish(Event("", "a", "", "A"), Event("", "b", "", "B"), Event("", "c", "", "C"),
@@ -74,7 +74,7 @@ public unsafe class CalendarTests
     }
 
     [Fact]
-    public void G3G4_AddsOneEventAndChangesAnother()
+    public void AddsOneEventAndChangesAnother()
     {
         Assert.True(Connect("g3"));
         string sId = Publish(Event("", "one", "", "One"))[0].Split('\t')[1];
@@ -94,7 +94,7 @@ public unsafe class CalendarTests
     }
 
     [Fact]
-    public void G5_DeletesEventsById()
+    public void DeletesEventsById()
     {
         Assert.True(Connect("g5"));
         string sIds = string.Concat(Publish(Event("", "a", "", "A"), Event("", "b", "", "B")).Select(l => l.Split('\t')[1] + "\t"));
@@ -114,7 +114,7 @@ public unsafe class CalendarTests
     }
 
     [Fact]
-    public void G6_SyncTimeReadsOnlyWhatChangedAfterIt()
+    public void SyncTimeReadsOnlyWhatChangedAfterIt()
     {
         Assert.True(Connect("g6"));
         string sId = Publish(Event("", "a", "", "A"), Event("", "b", "", "B"))[0].Split('\t')[1];
@@ -132,7 +132,7 @@ public unsafe class CalendarTests
     }
 
     [Fact]
-    public void G7_GivesTheLastGoogleError()
+    public void GivesTheLastGoogleError()
     {
         int iError;
         Assert.False(Connect("nosuch"));

@@ -36,7 +36,7 @@ public class SForceTests
     }
 
     [Fact]
-    public void S1_EmptyPathsWriteNoLog()
+    public void EmptyPathsWriteNoLog()
     {
         // OpenConduit logs; with a path of "" that write would throw.
         int iBatches;
@@ -44,7 +44,7 @@ public class SForceTests
     }
 
     [Fact]
-    public void S2_WrongPasswordFailsAndLogsTheError()
+    public void WrongPasswordFailsAndLogsTheError()
     {
         string sLog = Path.GetTempFileName(), sErrorLog = Path.GetTempFileName();
         SForce.SForce sforce = new SForce.SForce();
@@ -63,7 +63,7 @@ public class SForceTests
     }
 
     [Fact]
-    public void S3_ReadsEveryRecordOnceThroughSeveralBatches()
+    public void ReadsEveryRecordOnceThroughSeveralBatches()
     {
         SForce.SForce sforce = Connected();
         string sIds;
@@ -78,7 +78,7 @@ public class SForceTests
     }
 
     [Fact]
-    public void S4_AddsUpdatesAndDeletesFromPostedLines()
+    public void AddsUpdatesAndDeletesFromPostedLines()
     {
         SForce.SForce sforce = Connected();
         string sIds;
@@ -107,7 +107,7 @@ public class SForceTests
     }
 
     [Fact]
-    public void S5_GivesTheServerTime()
+    public void GivesTheServerTime()
     {
         string sTime;
         Assert.True(Connected().GetServerTime(out sTime));
