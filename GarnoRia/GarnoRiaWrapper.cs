@@ -12,10 +12,10 @@ internal unsafe partial class Module1 {
     internal static GarnoRiaWrapper* g_wrapper;
 
     /// <summary>
-    /// Creates the GarnoRia, keeps it alive with a GCHandle and writes that handle into t.
+    /// Creates the GarnoRia, keeps it alive with a GCHandle and writes that handle into block.
     /// </summary>
-    internal static GarnoRiaWrapper* gf(GarnoRiaWrapper* t) {
-        t->m_hGarnoRia = GCHandle.ToIntPtr(GCHandle.Alloc(new GarnoRia())).ToInt32();
-        return t;
+    internal static GarnoRiaWrapper* InitializeWrapper(GarnoRiaWrapper* block) {
+        block->m_hGarnoRia = GCHandle.ToIntPtr(GCHandle.Alloc(new GarnoRia())).ToInt32();
+        return block;
     }
 }

@@ -14,7 +14,7 @@ internal unsafe partial class Module1 {
     /// not with a C runtime free.
     /// </summary>
     public static void* @new(uint size) {
-        return Marshal.AllocHGlobal(new IntPtr((long)size)).ToPointer();
+        return Marshal.AllocHGlobal(new IntPtr(size)).ToPointer();
     }
 
     public static void delete(void* p) {
@@ -25,63 +25,63 @@ internal unsafe partial class Module1 {
     internal unsafe static bool Connect(char* szUserName, char* szPassword, char* szSyncUrl, char* szProxyAddress, int iProxyPort, char* szProxyUser, char* szProxyPassword, char* szCalTitles, char* szCalFeeds, char* szModifiedSince, char* sCaptchaToken, char* sCaptchaValue) {
         // The wrapper is created once, by the first Connect call, and reused afterwards; every
         // other entry point reads g_wrapper without a null check, so Connect must be called first.
-        if (Module1.g_wrapper == null) {
-            GarnoRiaWrapper* t;
+        if (g_wrapper == null) {
+            GarnoRiaWrapper* block;
             GarnoRiaWrapper* wrapper;
             // Four bytes are enough because the wrapper holds only a single 32-bit handle value.
-            t = (GarnoRiaWrapper*) Module1.@new(4);
-            bool flag = false;
+            block = (GarnoRiaWrapper*) @new(4);
+            bool bInitialized = false;
             try {
-                if (t != null) {
-                    wrapper = Module1.gf(t);
+                if (block != null) {
+                    wrapper = InitializeWrapper(block);
                 } else {
                     wrapper = null;
                 }
-                flag = true;
+                bInitialized = true;
             } finally {
-                // Frees the raw block only when gf throws, so a failed setup leaks nothing and
-                // leaves g_wrapper null for a later retry.
-                if (!flag) Module1.delete(t);
+                // Frees the raw block only when InitializeWrapper throws, so a failed setup leaks
+                // nothing and leaves g_wrapper null for a later retry.
+                if (!bInitialized) delete(block);
             }
-            Module1.g_wrapper = wrapper;
+            g_wrapper = wrapper;
         }
 
         // The first four bytes of the wrapper hold a GCHandle as a 32-bit value, so this cast
         // assumes a 32-bit process.
-        object o = ((System.Runtime.InteropServices.GCHandle)new System.IntPtr(*(int*)Module1.g_wrapper)).Target;
+        GarnoRia garnoRia = (GarnoRia) ((GCHandle)new IntPtr(*(int*)g_wrapper)).Target;
         // The captcha token and value are handed on as raw pointers, unlike the other strings,
         // which are copied into managed strings here.
-        return ((GarnoRia)o).Connect(new string(szUserName), new string(szPassword), new string(szSyncUrl), new string(szProxyAddress), iProxyPort, new string(szProxyUser), new string(szProxyPassword), new string(szCalTitles), new string(szCalFeeds), new string(szModifiedSince), sCaptchaToken, sCaptchaValue);
+        return garnoRia.Connect(new string(szUserName), new string(szPassword), new string(szSyncUrl), new string(szProxyAddress), iProxyPort, new string(szProxyUser), new string(szProxyPassword), new string(szCalTitles), new string(szCalFeeds), new string(szModifiedSince), sCaptchaToken, sCaptchaValue);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool GetEventsData(char* data, int dataSize) {
-        object o = ((System.Runtime.InteropServices.GCHandle)new System.IntPtr(*(int*)Module1.g_wrapper)).Target;
-        return ((GarnoRia)o).GetEventsData(data, dataSize);
+        GarnoRia garnoRia = (GarnoRia) ((GCHandle)new IntPtr(*(int*)g_wrapper)).Target;
+        return garnoRia.GetEventsData(data, dataSize);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool UpdateEvent(void* @event) {
-        object o = ((System.Runtime.InteropServices.GCHandle)new System.IntPtr(*(int*)Module1.g_wrapper)).Target;
-        return ((GarnoRia)o).UpdateEvent(@event);
+        GarnoRia garnoRia = (GarnoRia) ((GCHandle)new IntPtr(*(int*)g_wrapper)).Target;
+        return garnoRia.UpdateEvent(@event);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool PublishUpdated(char* buf) {
-        object o = ((System.Runtime.InteropServices.GCHandle)new System.IntPtr(*(int*)Module1.g_wrapper)).Target;
-        return ((GarnoRia)o).PublishUpdated(buf);
+        GarnoRia garnoRia = (GarnoRia) ((GCHandle)new IntPtr(*(int*)g_wrapper)).Target;
+        return garnoRia.PublishUpdated(buf);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool PublishDeletes(char* buf) {
-        object o = ((System.Runtime.InteropServices.GCHandle)new System.IntPtr(*(int*)Module1.g_wrapper)).Target;
-        return ((GarnoRia)o).PublishDeletes(buf);
+        GarnoRia garnoRia = (GarnoRia) ((GCHandle)new IntPtr(*(int*)g_wrapper)).Target;
+        return garnoRia.PublishDeletes(buf);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool GetSyncTime(char* buf, int bufLen) {
-        object o = ((System.Runtime.InteropServices.GCHandle)new System.IntPtr(*(int*)Module1.g_wrapper)).Target;
-        return ((GarnoRia)o).GetSyncTime(buf, bufLen);
+        GarnoRia garnoRia = (GarnoRia) ((GCHandle)new IntPtr(*(int*)g_wrapper)).Target;
+        return garnoRia.GetSyncTime(buf, bufLen);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -91,8 +91,8 @@ internal unsafe partial class Module1 {
         if (piLastGoogleError != null) {
             *piLastGoogleError = 0;
 
-            object link = ((System.Runtime.InteropServices.GCHandle)new System.IntPtr(*(int*)Module1.g_wrapper)).Target;
-            *piLastGoogleError = ((GarnoRia)link).GetLastGoogleError();
+            GarnoRia garnoRia = (GarnoRia) ((GCHandle)new IntPtr(*(int*)g_wrapper)).Target;
+            *piLastGoogleError = garnoRia.GetLastGoogleError();
         }
         return true;
     }
