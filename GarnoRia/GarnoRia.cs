@@ -36,9 +36,8 @@ internal class GarnoRia {
     private Hashtable m_hUpdatedRecords;
 
     public GarnoRia() {
-        string empty = "";
-        idTable = empty;
-        delTable = empty;
+        idTable = "";
+        delTable = "";
         listIdx = 0;
         numNewAdds = 0;
         aFeeds = new ArrayList();
@@ -48,37 +47,34 @@ internal class GarnoRia {
         m_iLastGoogleError = 0;
     }
 
-    public unsafe string FeedToString(EventEntry pFeed) {  //save this feed to a stream do it manually
+    public unsafe string FeedToString(EventEntry entry) {  //save this feed to a stream do it manually
         
 		MemoryStream ms = new MemoryStream();
-		pFeed.SaveToXml(ms);
+		entry.SaveToXml(ms);
 
 		// The UTF-8 bytes of the XML are decoded into 16-bit characters; for example, 10 characters
 		// need 11 chars, or 22 bytes, including the terminator.
 		char[] chars = System.Text.Encoding.UTF8.GetChars(ms.GetBuffer(), 0, (int) ms.Length);
-		int cbAlloc = chars.Length;
-		int length;
-		checked {
-			length = checked(chars.Length + 1);
-		}
-		uint dwFlags;
-		if ((long) length <= (long) 0x7fffffffu) {
-			dwFlags = (uint) length << 1;
+		int charCount = chars.Length;
+		int length = checked(chars.Length + 1);
+		uint byteCount;
+		if (length <= int.MaxValue) {
+			byteCount = (uint) length << 1;
 		} else {
-			dwFlags = 0xffffffff;
+			byteCount = uint.MaxValue;
 		}
-		short* ptr = (short*) Module1.@new(dwFlags);
+		char* ptr = (char*) Module1.@new(byteCount);
 		int i = 0;
-		if (0 < cbAlloc) {
+		if (0 < charCount) {
 			do {
-				*(ptr + i) = (short) chars[i];
-				i = checked(i + 1);
+				*(ptr + i) = chars[i];
+				i++;
 			}
-			while (i < cbAlloc);
+			while (i < charCount);
 		}
-		*(ptr + cbAlloc) = 0;
+		*(ptr + charCount) = '\0';
 		// Skips the first character, the byte order mark that the UTF-8 writer puts first.
-		string result = new string((char*)(ptr + 1));
+		string result = new string(ptr + 1);
 		Module1.delete(ptr);
 		return result;
     }
