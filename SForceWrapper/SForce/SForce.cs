@@ -193,7 +193,7 @@ namespace SForce
             {
                 // Each record becomes one line of tab-terminated fields in the order the server
                 // returns them.
-                sObject thisRecord = (sObject)m_qRecordCollection.records[i];
+                sObject thisRecord = m_qRecordCollection.records[i];
 
                 for (int j = 0; j < thisRecord.Any.Length; j++)
                 {
