@@ -56,7 +56,7 @@ internal class GarnoRia {
 		// need 11 chars, or 22 bytes, including the terminator.
 		char[] chars = System.Text.Encoding.UTF8.GetChars(ms.GetBuffer(), 0, (int) ms.Length);
 		int charCount = chars.Length;
-		int length = checked(chars.Length + 1);
+		int length = checked(charCount + 1);
 		uint byteCount;
 		if (length <= int.MaxValue) {
 			byteCount = (uint) length << 1;
